@@ -566,6 +566,9 @@ namespace BaseOutlines
             _savePath = Path.Combine(DataDir, "world_" + WorldKey + ".txt");
             RoomNames.Load(Path.Combine(DataDir, "names_" + WorldKey + ".txt"));
             SpawnZones.Load(Path.Combine(DataDir, "zones_" + WorldKey + ".txt"));
+            // Let the overlays pick up the loaded walls, and drop the rooms of the world before
+            // even when this one has no file or a bad line.
+            Version++;
             if (!File.Exists(_savePath))
             {
                 return;
@@ -591,8 +594,6 @@ namespace BaseOutlines
                         Generated = (f.Length == 9 && f[8] == "1")
                     };
                 }
-                // Let the overlays pick up the loaded walls.
-                Version++;
             }
             catch (Exception e)
             {
