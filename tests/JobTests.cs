@@ -115,7 +115,8 @@ namespace BaseOutlines.Tests
         [Fact]
         public void Job06_CornerMapStampsWallsInPixelsDoubledUntilBigEnough()
         {
-            PlaceHouse();
+            // Around the centre of a 64 m cell, so that the biggest stamp covers it too.
+            PlaceHouse(28f, 28f);
             Host.Frame();
             float uiPerMeter = 256f / (0.005f * Host.WorldMeters);
             void AssertStamps(float meters)
