@@ -115,8 +115,8 @@ namespace BaseOutlines.Tests
         [Fact]
         public void Job06_CornerMapStampsWallsInPixelsDoubledUntilBigEnough()
         {
-            // Around the centre of a 64 m cell, so that the biggest stamp covers it too.
-            PlaceHouse(28f, 28f);
+            // Off the stamp grid, and around the centre of a 64 m cell, so every stamp size covers it.
+            PlaceHouse(29f, 29f);
             Host.Frame();
             float uiPerMeter = 256f / (0.005f * Host.WorldMeters);
             void AssertStamps(float meters)
