@@ -275,6 +275,7 @@ namespace BaseOutlines.Example
         {
             Engine.Reset();
             ZInput.s_held.Clear();
+            ZInput.pointerPosition = Vector2.zero;
         }
     }
 }
