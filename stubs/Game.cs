@@ -123,7 +123,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID * 397;
-    public override string ToString() => UserID + ":" + ID;
 }
 
 /// <summary>One object of the world save: prefab, place and named values.</summary>
@@ -131,7 +130,7 @@ public class ZDO
 {
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
-    private Vector3 m_position;
+    private readonly Vector3 m_position;
     private Quaternion m_rotation = Quaternion.identity;
     private readonly int m_prefab;
 
@@ -146,7 +145,6 @@ public class ZDO
 
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
@@ -201,8 +199,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2,
+        TopLeft,
     }
 
     public static MessageHud instance;
@@ -304,8 +301,6 @@ public class EffectArea : MonoBehaviour
     public enum Type
     {
         None = 0,
-        Heat = 1,
-        Fire = 2,
         PlayerBase = 4,
     }
 

@@ -88,22 +88,17 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        Left,
         Center,
-        Right,
     }
 
     public enum TextWrappingModes
     {
         NoWrap,
-        Normal,
     }
 
     public enum TextOverflowModes
     {
         Overflow,
-        Ellipsis,
-        Truncate,
     }
 
     public sealed class TMP_FontAsset : UnityEngine.Object
@@ -117,7 +112,7 @@ namespace TMPro
         public UnityEngine.Material fontSharedMaterial { get; set; }
         public float fontSize { get; set; } = 36f;
         public TextAlignmentOptions alignment { get; set; }
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextWrappingModes textWrappingMode { get; set; }
         public TextOverflowModes overflowMode { get; set; }
     }
 

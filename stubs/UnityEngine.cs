@@ -40,7 +40,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -294,13 +293,7 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent => _parent;
 
-        public Vector3 position
-        {
-            get => TransformPointFrom(_parent, localPosition);
-            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
-        }
-
-        public Quaternion rotation => _parent == null ? localRotation : _parent.rotation * localRotation;
+        public Vector3 position => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Matrix4x4 localToWorldMatrix
@@ -316,7 +309,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        private static Vector3 TransformPointFrom(Transform t, Vector3 p) => t == null ? p : t.TransformPoint(p);
 
         public bool IsChildOf(Transform other)
         {
@@ -330,21 +322,16 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform newParent, bool worldPositionStays = true)
+        /// <summary>Keeps the local position, rotation and scale: everything here is parented before it is placed.</summary>
+        public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            Vector3 pos = position;
-            Quaternion rot = rotation;
-            Vector3 scale = lossyScale;
+            if (worldPositionStays)
+            {
+                throw new NotSupportedException("The stand-in keeps local values only.");
+            }
             _parent?.Children.Remove(this);
             _parent = newParent;
             newParent?.Children.Add(this);
-            if (worldPositionStays)
-            {
-                position = pos;
-                localRotation = newParent == null ? rot : Quaternion.Inverse(newParent.rotation) * rot;
-                Vector3 ps = newParent == null ? Vector3.one : newParent.lossyScale;
-                localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
-            }
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
@@ -546,7 +533,6 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a - b).sqrMagnitude);
         internal N.Vector3 N => new N.Vector3(x, y, z);
         internal static Vector3 From(N.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Quaternion
@@ -566,8 +552,6 @@ namespace UnityEngine
                 * N.Quaternion.CreateFromAxisAngle(N.Vector3.UnitZ, z * rad));
         }
 
-        public static Quaternion Inverse(Quaternion q) => new Quaternion(N.Quaternion.Inverse(q.Q));
-        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(a.Q * b.Q);
         public static Vector3 operator *(Quaternion q, Vector3 v) => Vector3.From(N.Vector3.Transform(v.N, q.Q));
     }
 
@@ -657,7 +641,6 @@ namespace UnityEngine
         }
 
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     public static class Mathf
