@@ -147,11 +147,10 @@ namespace BaseOutlines.Example
         public float WorldMeters => Minimap.m_pixelSize * Minimap.m_textureSize;
 
         /// <summary>Pans and zooms the large map as the game does: zoom is the share of the map texture shown.</summary>
-        public void ShowLargeMap(Vector2 center, float zoom)
-        {
-            Minimap.m_mapImageLarge.uvRect = new Rect(
-                center.x / WorldMeters + 0.5f - zoom * 0.5f, center.y / WorldMeters + 0.5f - zoom * 0.5f, zoom, zoom);
-        }
+        public void ShowLargeMap(Vector2 center, float zoom) => Minimap.m_mapImageLarge.uvRect = View(center, zoom);
+
+        private Rect View(Vector2 center, float zoom) => new Rect(
+            center.x / WorldMeters + 0.5f - zoom * 0.5f, center.y / WorldMeters + 0.5f - zoom * 0.5f, zoom, zoom);
 
         /// <summary>Where a world spot shows on screen on the large map.</summary>
         public Vector2 ScreenPoint(Vector2 world)
@@ -207,8 +206,7 @@ namespace BaseOutlines.Example
             Vector3 p = Player != null ? Player.transform.position : Vector3.zero;
             if (Minimap != null)
             {
-                Minimap.m_mapImageSmall.uvRect = new Rect(p.x / WorldMeters + 0.5f - SmallMapZoom * 0.5f,
-                    p.z / WorldMeters + 0.5f - SmallMapZoom * 0.5f, SmallMapZoom, SmallMapZoom);
+                Minimap.m_mapImageSmall.uvRect = View(new Vector2(p.x, p.z), SmallMapZoom);
             }
             Engine.RunFrame(FrameTime);
             ZInput.s_pressed.Clear();
