@@ -305,9 +305,9 @@ namespace BaseOutlines
                     if (walls.Contains(n)) room.Cells.Add(n);   // wall perimeter belongs with the room
                 }
             }
-            // A concave room can have its centroid outside its cells; then the nearest interior
-            // cell centre is used instead.
-            bool centroidIn = room.Cells.Contains(Key(Mathf.FloorToInt(centroid.x), Mathf.FloorToInt(centroid.y)));
+            // A concave room can have its centroid outside its interior (or on a wall cell that
+            // Cells holds); then the nearest interior cell centre is used instead.
+            bool centroidIn = interior.Contains(Key(Mathf.FloorToInt(centroid.x), Mathf.FloorToInt(centroid.y)));
             room.LabelPos = centroidIn ? centroid * RoomCell : new UnityEngine.Vector2((KX(anchor) + 0.5f) * RoomCell, (KY(anchor) + 0.5f) * RoomCell);
             room.Bounds = Rect.MinMaxRect(minX * RoomCell, minY * RoomCell, maxX * RoomCell, maxY * RoomCell);
             room.Runs = ToRuns(room.Cells, RoomCell);
