@@ -11,7 +11,7 @@ namespace BaseOutlines
         public readonly HashSet<long> Cells = new HashSet<long>();
         public bool Generated;
         public List<WorldRect> Runs;
-        public UnityEngine.Vector2 LabelPos;
+        public Vector2 LabelPos;
         public Rect Bounds;
         public float Area;
     }
@@ -62,14 +62,14 @@ namespace BaseOutlines
             return s_rooms;
         }
 
-        public static Room RoomAt(UnityEngine.Vector2 world)
+        public static Room RoomAt(Vector2 world)
         {
             Rooms();
             s_cellToRoom.TryGetValue(CellKey(world), out var r);
             return r;
         }
 
-        public static long CellKey(UnityEngine.Vector2 world)
+        public static long CellKey(Vector2 world)
         {
             return Key(Mathf.FloorToInt(world.x / RoomCell), Mathf.FloorToInt(world.y / RoomCell));
         }
@@ -100,9 +100,8 @@ namespace BaseOutlines
             var set = new HashSet<long>();
             var wt = WallTracker.Instance;
             if (wt == null) return set;
-            foreach (var seg in wt.Walls.Values)
+            foreach (var s in wt.Walls.Values)
             {
-                var s = seg;
                 if (filter != null && !filter(s)) continue;
                 // Each cell whose centre lies within half-width plus pad of the segment is
                 // covered, which thickens walls so neighbouring pieces share cells.
@@ -116,14 +115,14 @@ namespace BaseOutlines
                 for (int x = x0; x <= x1; x++)
                     for (int y = y0; y <= y1; y++)
                     {
-                        var c = new UnityEngine.Vector2((x + 0.5f) * cell, (y + 0.5f) * cell);
+                        var c = new Vector2((x + 0.5f) * cell, (y + 0.5f) * cell);
                         if (DistToSegment(c, s.A, s.B) <= r) set.Add(Key(x, y));
                     }
             }
             return set;
         }
 
-        static float DistToSegment(UnityEngine.Vector2 p, UnityEngine.Vector2 a, UnityEngine.Vector2 b)
+        static float DistToSegment(Vector2 p, Vector2 a, Vector2 b)
         {
             var ab = b - a;
             float len = ab.sqrMagnitude;
@@ -133,7 +132,7 @@ namespace BaseOutlines
         }
 
         /// Horizontal strips.
-        static List<WorldRect> ToRuns(System.Collections.Generic.IEnumerable<long> cells, float cell)
+        static List<WorldRect> ToRuns(IEnumerable<long> cells, float cell)
         {
             var list = new List<long>(cells);
             // Row-major order (y, then x) makes consecutive equal-row, adjacent-x keys contiguous
@@ -167,11 +166,10 @@ namespace BaseOutlines
 
         static void BuildRooms(bool generated, List<Room> output)
         {
-            const float cell = 0.5f;
             var data = Rasterize(RoomCell, RoomPad, s => s.Generated == generated);
             var seen = new HashSet<long>();    // cells already given to a room
             var visited = new HashSet<long>(); // wall cells already flooded
-            var area = cell * cell;
+            var area = RoomCell * RoomCell;
             // Area limits become cell counts; at 0.25 m² per cell, a 10 m² minimum needs 40 cells.
             int minCount = Mathf.CeilToInt(Plugin.MinRoomArea.Value / area);
             int maxCount = Mathf.FloorToInt(Plugin.MaxRoomArea.Value / area);
@@ -281,7 +279,7 @@ namespace BaseOutlines
             double cx = 0, cy = 0;
             // Centroid is in cell units, averaged over cell centres.
             foreach (long k in interior) { cx += KX(k) + 0.5; cy += KY(k) + 0.5; }
-            var centroid = new UnityEngine.Vector2((float)(cx / interior.Count), (float)(cy / interior.Count));
+            var centroid = new Vector2((float)(cx / interior.Count), (float)(cy / interior.Count));
 
             // Label at the centroid when it lies in the room, else at the interior cell nearest it.
             long anchor = interior[0];
@@ -308,7 +306,7 @@ namespace BaseOutlines
             // A concave room can have its centroid outside its interior (or on a wall cell that
             // Cells holds); then the nearest interior cell centre is used instead.
             bool centroidIn = interior.Contains(Key(Mathf.FloorToInt(centroid.x), Mathf.FloorToInt(centroid.y)));
-            room.LabelPos = centroidIn ? centroid * RoomCell : new UnityEngine.Vector2((KX(anchor) + 0.5f) * RoomCell, (KY(anchor) + 0.5f) * RoomCell);
+            room.LabelPos = centroidIn ? centroid * RoomCell : new Vector2((KX(anchor) + 0.5f) * RoomCell, (KY(anchor) + 0.5f) * RoomCell);
             room.Bounds = Rect.MinMaxRect(minX * RoomCell, minY * RoomCell, maxX * RoomCell, maxY * RoomCell);
             room.Runs = ToRuns(room.Cells, RoomCell);
             return room;
