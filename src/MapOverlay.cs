@@ -506,7 +506,7 @@ namespace BaseOutlines
 
             // Each wall segment draws its own footprint width, but never thinner than the
             // configured fill width; the outline pass is drawn under the fill.
-            float aware = Plugin.WallFillWidth.Value * 0.5f;
+            float minHalfWidth = Plugin.WallFillWidth.Value * 0.5f;
             float outline = Plugin.WallOutlineWidth.Value;
             Color32 structOutline = Plugin.WallOutlineColor.Value;
             Color32 structFill = Plugin.WallFillColor.Value;
@@ -528,11 +528,11 @@ namespace BaseOutlines
             // another wall's fill.
             foreach (WallSeg seg in _visibleSegs)
             {
-                AddSegment(seg, Mathf.Max(seg.HalfWidth * metersToUi, aware) + outline, seg.Generated ? genOutline : structOutline);
+                AddSegment(seg, Mathf.Max(seg.HalfWidth * metersToUi, minHalfWidth) + outline, seg.Generated ? genOutline : structOutline);
             }
             foreach (WallSeg seg in _visibleSegs)
             {
-                AddSegment(seg, Mathf.Max(seg.HalfWidth * metersToUi, aware), seg.Generated ? genWall : structFill);
+                AddSegment(seg, Mathf.Max(seg.HalfWidth * metersToUi, minHalfWidth), seg.Generated ? genWall : structFill);
             }
         }
 
