@@ -18,7 +18,7 @@ namespace BaseOutlines
     {
         // A UI mesh holds at most 65000 vertices: 15000 shapes (four vertices each) per page keeps
         // a page under that, and pages are built once and only toggled or refilled after that.
-        private const int PerPage = 15000;
+        private const int PerPage = MeshPage.QuadsPerPage;
         private const int MaxPages = 40;
 
         private Minimap _minimap;
