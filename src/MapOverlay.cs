@@ -20,6 +20,7 @@ namespace BaseOutlines
         // a page under that, and pages are built once and only toggled or refilled after that.
         private const int PerPage = MeshPage.QuadsPerPage;
         private const int MaxPages = 40;
+        private const int MaxNameLength = 40;
 
         private Minimap _minimap;
         private RawImage _map;
@@ -199,7 +200,7 @@ namespace BaseOutlines
             }
             _receiver.Target = _hovered;
             TextInput.instance.RequestText(
-                _receiver, _hovered.Generated ? "Name this ruin" : "Name this building", MaxPages);
+                _receiver, _hovered.Generated ? "Name this ruin" : "Name this building", MaxNameLength);
         }
 
         /// <summary>Cursor position on the (possibly zoomed, panned) map as world xz; false when off the map.</summary>
