@@ -579,7 +579,7 @@ namespace BaseOutlines
                 s *= 2f;
             }
 
-            Color32 color = (Color32)Plugin.StampColor.Value;
+            Color32 color = Plugin.StampColor.Value;
             foreach (WorldRect r in BaseGeometry.Stamp(s))
             {
                 if (r.X1 < _builtView.xMin || r.X0 > _builtView.xMax
