@@ -567,8 +567,8 @@ namespace BaseOutlines
                 var col = area.GetComponent<Collider>();
                 string footprint = col == null
                     ? "no collider"
-                    : (TryGetFootprint(col, out var df, out var dr)
-                        ? string.Format("{0} r={1:0.#}", col.GetType().Name, dr)
+                    : (TryGetFootprint(col, out _, out var radius)
+                        ? string.Format("{0} r={1:0.#}", col.GetType().Name, radius)
                         : col.GetType().Name);
 
                 lines.Append(string.Format("\n        area '{0}': type={1}, {2}, ",
