@@ -467,7 +467,7 @@ namespace BaseOutlines
                 counts[key] = n + 1;
             }
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine(string.Format("[{0}] Structures within {1:0} m of you:", "BaseOutlines", DebugLogRadius));
+            sb.AppendLine(string.Format("[BaseOutlines] Structures within {0:0} m of you:", DebugLogRadius));
             foreach (var kv in counts)
             {
                 sb.AppendLine(string.Format("  {0,4} x {1}", kv.Value, kv.Key));
@@ -514,7 +514,7 @@ namespace BaseOutlines
                     areas[key] = new AreaEntry { Count = 1, Nearest = dist, Details = desc };
                 }
             }
-            sb.AppendLine(string.Format("[{0}] Pieces with effect areas within {1:0} m:", "BaseOutlines", DebugLogRadius));
+            sb.AppendLine(string.Format("[BaseOutlines] Pieces with effect areas within {0:0} m:", DebugLogRadius));
             foreach (var kv in areas)
             {
                 sb.AppendLine(string.Format("  {0,4} x {1}, nearest {2:0} m: {3}",
